@@ -20,8 +20,7 @@ namespace ALNOVIK
         //是否是单独的数字
         public bool IsINT(string str)
         {
-            // The * also accepts an empty string.
-            string _patrn = @"^[0-9]*$";
+            string _patrn = @"^[0-9]+$";
             if(Regex.IsMatch(str, _patrn))
                 return true;
             else

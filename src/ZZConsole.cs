@@ -42,6 +42,7 @@ namespace ALNOVIK
         [STAThread]
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             //初始化程序变量
             ini_sys();
             //创建日志文件

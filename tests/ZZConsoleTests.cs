@@ -1,0 +1,71 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace ALNOVIK
+{
+    public class ZZConsoleTests
+    {
+        /// <summary>
+        /// Runs the built program in a new folder holding config and time_out_log/, with stubs/ first
+        /// on PATH; types q after it has run for the given time and returns its output and its log.
+        /// </summary>
+        static (string output, string log) Run(string config, int millis)
+        {
+            string dir = Directory.CreateTempSubdirectory("zzconsole").FullName;
+            File.WriteAllText(Path.Combine(dir, "config.ini"), config);
+            Directory.CreateDirectory(Path.Combine(dir, "time_out_log"));
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ZZConsole.dll"))
+            {
+                WorkingDirectory = dir,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
+            start.Environment["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+            using Process p = Process.Start(start);
+            var output = new System.Text.StringBuilder();
+            p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            p.BeginOutputReadLine();
+            while (!output.ToString().Contains("按 'q'键回车退出程序.") && !p.HasExited) Thread.Sleep(50);
+            Thread.Sleep(millis);
+            p.StandardInput.WriteLine("q");
+            Assert.True(p.WaitForExit(30000), "the program did not end on q");
+            p.WaitForExit();
+            string[] logs = Directory.GetFiles(Path.Combine(dir, "time_out_log"), "*.htm");
+            Assert.Single(logs);
+            return (output.ToString(), File.ReadAllText(logs[0]));
+        }
+
+        [Fact]
+        public void StartsReadsConfigCreatesLogAndQuits()
+        {
+            var (output, log) = Run("13800138000,13900139000\n127.0.0.1\n<$D$>\n<$T$>abc\n", 0);
+            foreach (string entry in new[] { "13800138000", "13900139000", "127.0.0.1", "<$D$>", "<$T$>abc" })
+                Assert.Contains(entry + "\n", output);
+            Assert.Equal("", log);
+        }
+
+        [Fact]
+        public void INIClassRules()
+        {
+            INIClass ini = new INIClass();
+            Assert.True(ini.IsCorrenctIP("<$S$>127.0.0.1"));
+            Assert.False(ini.IsCorrenctIP("127.0.0"));
+            Assert.True(ini.IsINT("13800138000"));
+            Assert.False(ini.IsINT(""));
+            Assert.False(ini.IsINT("12a"));
+            Assert.True(INIClass.IsNumeric("1234567890"));
+            Assert.False(INIClass.IsNumeric("2234567890"));
+            Assert.True(INIClass.IsNumeric("-1234567890"));
+            Assert.False(INIClass.IsNumeric("-2234567890"));
+            Assert.False(INIClass.IsNumeric(""));
+            Assert.False(INIClass.IsNumericArray(null));
+            Assert.False(INIClass.IsNumericArray(new string[0]));
+            Assert.False(INIClass.IsNumericArray(new[] { "1", "x" }));
+            Assert.True(INIClass.IsNumericArray(new[] { "1", "2.5" }));
+        }
+    }
+}
