@@ -201,7 +201,7 @@ namespace ALNOVIK
 
                             // Only a failure that survives every retry counts. A retry that
                             // succeeds still gets a log row but leaves the counter alone.
-                            if (ii >= each_ping_times)
+                            if (Strip_status.ToString() != "连接")
                             {
                                 for (int i2 = 0; i2 < time_out_log.Count; i2++)
                                 {

@@ -36,7 +36,9 @@ namespace ALNOVIK
             p.WaitForExit();
             string[] logs = Directory.GetFiles(Path.Combine(dir, "time_out_log"), "*.htm");
             Assert.Single(logs);
-            return (output.ToString(), File.ReadAllText(logs[0]));
+            string log = File.ReadAllText(logs[0]);
+            Directory.Delete(dir, true);
+            return (output.ToString(), log);
         }
 
         [Fact]
@@ -46,6 +48,16 @@ namespace ALNOVIK
             foreach (string entry in new[] { "13800138000", "13900139000", "127.0.0.1", "<$D$>", "<$T$>abc" })
                 Assert.Contains(entry + "\n", output);
             Assert.Equal("", log);
+        }
+
+        [Fact]
+        public void PingsEachAddressAndLogsFailures()
+        {
+            var (output, log) = Run("<$D$>1000\n<$T$>1\n127.0.0.1\n255.255.255.255\n127.0.0.1/8\n", 3500);
+            Assert.Contains("127.0.0.1--OK", output);
+            Assert.Contains("<td>255.255.255.255</td>", log);
+            Assert.Matches("<td>127.0.0.1/8</td><td>[^<]*</td><td>无法解析主机</td>", log);
+            Assert.DoesNotContain("<td>127.0.0.1</td>", log);
         }
 
         [Fact]
