@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using MySql.Data.MySqlClient;
 using Xunit;
 
 namespace ALNOVIK
@@ -58,6 +60,34 @@ namespace ALNOVIK
             Assert.Contains("<td>255.255.255.255</td>", log);
             Assert.Matches("<td>127.0.0.1/8</td><td>[^<]*</td><td>无法解析主机</td>", log);
             Assert.DoesNotContain("<td>127.0.0.1</td>", log);
+        }
+
+        [Fact]
+        public void AlertsOnFirstFailureAndEveryAmountTimes()
+        {
+            string mobiles = "138" + Random.Shared.Next(10000000, 99999999) + ",139" + Random.Shared.Next(10000000, 99999999);
+            var (_, log) = Run(mobiles + "\n255.255.255.255\n<$S$>127.0.0.1\n<$T$>1\n<$A$>2\n<$D$>1000\n", 3500);
+            string[] rows = log.Split("<table").Where(row => row.Contains("<td>255.255.255.255</td>")).ToArray();
+            Assert.True(rows.Length >= 3, log);
+            for (int i = 0; i < rows.Length; i++)
+                Assert.Equal(i % 2 == 0, rows[i].Contains("警告短信已经发送给：" + mobiles));
+
+            using var connection = new MySqlConnection("server=127.0.0.1;User id=im;Pwd=<password>;Database=im;charset=utf8mb4");
+            connection.Open();
+            var select = new MySqlCommand("select sm_id, content from api_mt_gmoa where mobiles = @mobiles", connection);
+            select.Parameters.AddWithValue("@mobiles", mobiles);
+            int sent = 0;
+            using (var reader = select.ExecuteReader())
+                for (; reader.Read(); sent++)
+                    Assert.Equal("000 255.255.255.255服务器连接失败！", reader.GetString(0) + " " + reader.GetString(1));
+            Assert.Equal((rows.Length + 1) / 2, sent);
+        }
+
+        [Fact]
+        public void AlertWithoutSmsServerIsLoggedAsError()
+        {
+            var (_, log) = Run("13800138000\n255.255.255.255\n<$S$>127.0.0.2\n<$T$>1\n<$D$>1000\n", 1500);
+            Assert.Contains("短信服务出错，不能发送短信！", log);
         }
 
         [Fact]
