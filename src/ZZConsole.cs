@@ -70,7 +70,11 @@ namespace ALNOVIK
             MySec = e.SignalTime.Second;
 
             System.Console.WriteLine(e.SignalTime.Date.ToString("yyyy-MM-dd") + "--" + MyHour + ":" + MyMin + ":"  + MySec);
-            show_ping();
+            // One check at a time: a check that outlasts the interval holds back the next one.
+            lock (time_out_log)
+            {
+                show_ping();
+            }
         }
 
         //系统初始化
@@ -127,8 +131,8 @@ namespace ALNOVIK
                     //短信服务器（这个要放在最后面）
                     if (s.Trim().StartsWith("<$S$>") == true)
                     {
-                        // Taken only if the text after '>' contains a dotted address; otherwise
-                        // the previous server stays.
+                        // Taken only if the text after '>' is a dotted address; otherwise the
+                        // previous server stays.
                         mibile_server = fileIni.IsCorrenctIP(s.Trim().Split(new char[] { '>' })[1].Trim()) == true ? s.Trim().Split(new char[] { '>' })[1].Trim() : mibile_server;
                     }
                 }
@@ -346,7 +350,7 @@ namespace ALNOVIK
             try
             {
                 // The gb2312 charset is set for the Chinese message text.
-                MySql.Data.MySqlClient.MySqlConnection mc_json_content = new MySql.Data.MySqlClient.MySqlConnection("server=" + mibile_server + ";User id=im;Pwd=<password>;Database=im;charset=gb2312");
+                using MySql.Data.MySqlClient.MySqlConnection mc_json_content = new MySql.Data.MySqlClient.MySqlConnection("server=" + mibile_server + ";User id=im;Pwd=<password>;Database=im;charset=gb2312");
                 String str_json_content = "insert into api_mt_gmoa(sm_id,mobiles,content) values('000',@mobiles,@content)";
                 MySql.Data.MySqlClient.MySqlCommand mysqlcmd_json_content = new MySql.Data.MySqlClient.MySqlCommand(str_json_content, mc_json_content);
                 // Drops the trailing comma. With no numbers configured the string is empty, Remove

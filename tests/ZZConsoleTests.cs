@@ -12,9 +12,10 @@ namespace ALNOVIK
     {
         /// <summary>
         /// Runs the built program in a new folder holding config and time_out_log/, with stubs/ first
-        /// on PATH; types q after it has run for the given time and returns its output and its log.
+        /// (or the given folder) on PATH; types q after it has run for the given time and returns its
+        /// output and its log.
         /// </summary>
-        static (string output, string log) Run(string config, int millis)
+        static (string output, string log) Run(string config, int millis, string path = null)
         {
             string dir = Directory.CreateTempSubdirectory("zzconsole").FullName;
             File.WriteAllText(Path.Combine(dir, "config.ini"), config);
@@ -25,7 +26,7 @@ namespace ALNOVIK
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             };
-            string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
+            string stubs = path ?? Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
             start.Environment["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
             using Process p = Process.Start(start);
             var output = new System.Text.StringBuilder();
@@ -58,8 +59,22 @@ namespace ALNOVIK
             var (output, log) = Run("<$D$>1000\n<$T$>1\n127.0.0.1\n255.255.255.255\n127.0.0.1/8\n", 3500);
             Assert.Contains("127.0.0.1--OK", output);
             Assert.Contains("<td>255.255.255.255</td>", log);
-            Assert.Matches("<td>127.0.0.1/8</td><td>[^<]*</td><td>无法解析主机</td>", log);
+            Assert.DoesNotContain("127.0.0.1/8</td>", log);
             Assert.DoesNotContain("<td>127.0.0.1</td>", log);
+        }
+
+        [Fact]
+        public void HostAnsweringItsLastRetryIsNotCounted()
+        {
+            // A cmd.exe whose first two pings (the check's own) fail and whose later pings answer.
+            string flaky = Directory.CreateTempSubdirectory("flaky").FullName;
+            File.WriteAllText(Path.Combine(flaky, "cmd.exe"), "#!/usr/bin/env bash\nread -r a; read -r b; echo >> \"${0%/*}/calls\"\n" +
+                "if [ $(wc -l < \"${0%/*}/calls\") -gt 2 ]; then echo '(0% loss)'; else echo 'Request timed out.'; fi\n");
+            File.SetUnixFileMode(Path.Combine(flaky, "cmd.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var (_, log) = Run("13800138000\n127.0.0.1\n<$S$>127.0.0.2\n<$T$>1\n<$D$>1000\n", 1500, flaky);
+            Directory.Delete(flaky, true);
+            Assert.Contains("<td>127.0.0.1</td>", log);
+            Assert.DoesNotContain("短信服务出错", log);
         }
 
         [Fact]
@@ -94,8 +109,9 @@ namespace ALNOVIK
         public void INIClassRules()
         {
             INIClass ini = new INIClass();
-            Assert.True(ini.IsCorrenctIP("<$S$>127.0.0.1"));
-            Assert.False(ini.IsCorrenctIP("127.0.0"));
+            Assert.True(ini.IsCorrenctIP("127.0.0.1"));
+            foreach (string ip in new[] { "127.0.0", "<$S$>127.0.0.1", "127.0.0.1.5", "256.1.1.1", "127.0.0.1/8" })
+                Assert.False(ini.IsCorrenctIP(ip), ip);
             Assert.True(ini.IsINT("13800138000"));
             Assert.False(ini.IsINT(""));
             Assert.False(ini.IsINT("12a"));
