@@ -5,7 +5,7 @@ namespace ALNOVIK
     public class INIClass
     {
         //正则匹配IP
-        public bool IsCorrenctIP(string ip)
+        public bool IsCorrectIP(string ip)
         {
             string _patrn = @"^(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])\.(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])\.(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])\.(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])$";
 

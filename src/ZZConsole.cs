@@ -21,7 +21,7 @@ namespace ALNOVIK
         /// drops the last character before use.
         /// </summary>
         static String mobile_str = "";
-        static String mibile_server = "";
+        static String mobile_server = "";
         //定义间隔多久监测
         static int interval_time = 1200000;
         //每个IP被监测的次数
@@ -103,7 +103,7 @@ namespace ALNOVIK
                         mobile_str = mobile_str + s.Trim() + ",";
                     }
                     //IP地址
-                    if (fileIni.IsCorrenctIP(s.Trim()) == true && s.Trim().StartsWith("<$S$>") == false)
+                    if (fileIni.IsCorrectIP(s.Trim()) == true && s.Trim().StartsWith("<$S$>") == false)
                     {
                         Ip_Times it = new Ip_Times();
                         it.IP = s.Trim();
@@ -133,7 +133,7 @@ namespace ALNOVIK
                     {
                         // Taken only if the text after '>' is a dotted address; otherwise the
                         // previous server stays.
-                        mibile_server = fileIni.IsCorrenctIP(s.Trim().Split(new char[] { '>' })[1].Trim()) == true ? s.Trim().Split(new char[] { '>' })[1].Trim() : mibile_server;
+                        mobile_server = fileIni.IsCorrectIP(s.Trim().Split(new char[] { '>' })[1].Trim()) == true ? s.Trim().Split(new char[] { '>' })[1].Trim() : mobile_server;
                     }
                 }
 
@@ -186,7 +186,7 @@ namespace ALNOVIK
                 Strip_status_error.Append(Convert.ToString(CmdPing(ip_address.Trim())[1]));
                 if (ip_address.Trim() != "")
                 {
-                    if (fileIni.IsCorrenctIP(ip_address.Trim()) == true)
+                    if (fileIni.IsCorrectIP(ip_address.Trim()) == true)
                     {
                         //对检查结果进行区分
                         if (Strip_status.ToString() != "连接")
@@ -219,7 +219,7 @@ namespace ALNOVIK
                                         {
                                             // Without an SMS server the count still cycles, but
                                             // nothing is sent.
-                                            if (mibile_server != "")
+                                            if (mobile_server != "")
                                             {
                                                 send_mobile(ip_address.Trim());
                                             }
@@ -350,7 +350,7 @@ namespace ALNOVIK
             try
             {
                 // The gb2312 charset is set for the Chinese message text.
-                using MySql.Data.MySqlClient.MySqlConnection mc_json_content = new MySql.Data.MySqlClient.MySqlConnection("server=" + mibile_server + ";User id=im;Pwd=<password>;Database=im;charset=gb2312");
+                using MySql.Data.MySqlClient.MySqlConnection mc_json_content = new MySql.Data.MySqlClient.MySqlConnection("server=" + mobile_server + ";User id=im;Pwd=<password>;Database=im;charset=gb2312");
                 String str_json_content = "insert into api_mt_gmoa(sm_id,mobiles,content) values('000',@mobiles,@content)";
                 MySql.Data.MySqlClient.MySqlCommand mysqlcmd_json_content = new MySql.Data.MySqlClient.MySqlCommand(str_json_content, mc_json_content);
                 // Drops the trailing comma. With no numbers configured the string is empty, Remove

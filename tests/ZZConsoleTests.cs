@@ -109,9 +109,9 @@ namespace ALNOVIK
         public void INIClassRules()
         {
             INIClass ini = new INIClass();
-            Assert.True(ini.IsCorrenctIP("127.0.0.1"));
+            Assert.True(ini.IsCorrectIP("127.0.0.1"));
             foreach (string ip in new[] { "127.0.0", "<$S$>127.0.0.1", "127.0.0.1.5", "256.1.1.1", "127.0.0.1/8" })
-                Assert.False(ini.IsCorrenctIP(ip), ip);
+                Assert.False(ini.IsCorrectIP(ip), ip);
             Assert.True(ini.IsINT("13800138000"));
             Assert.False(ini.IsINT(""));
             Assert.False(ini.IsINT("12a"));
