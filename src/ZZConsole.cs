@@ -350,17 +350,17 @@ namespace ALNOVIK
             try
             {
                 // The gb2312 charset is set for the Chinese message text.
-                using MySql.Data.MySqlClient.MySqlConnection mc_json_content = new MySql.Data.MySqlClient.MySqlConnection("server=" + mobile_server + ";User id=im;Pwd=<password>;Database=im;charset=gb2312");
-                String str_json_content = "insert into api_mt_gmoa(sm_id,mobiles,content) values('000',@mobiles,@content)";
-                MySql.Data.MySqlClient.MySqlCommand mysqlcmd_json_content = new MySql.Data.MySqlClient.MySqlCommand(str_json_content, mc_json_content);
+                using MySqlConnection sms_connection = new MySqlConnection("server=" + mobile_server + ";User id=im;Pwd=<password>;Database=im;charset=gb2312");
+                String sms_sql = "insert into api_mt_gmoa(sm_id,mobiles,content) values('000',@mobiles,@content)";
+                MySqlCommand sms_command = new MySqlCommand(sms_sql, sms_connection);
                 // Drops the trailing comma. With no numbers configured the string is empty, Remove
                 // throws and the catch records the error text.
-                mysqlcmd_json_content.Parameters.AddWithValue("@mobiles", mobile_str.Remove(mobile_str.Length - 1, 1));
-                mysqlcmd_json_content.Parameters.AddWithValue("@content", IP_str + "服务器连接失败！");
+                sms_command.Parameters.AddWithValue("@mobiles", mobile_str.Remove(mobile_str.Length - 1, 1));
+                sms_command.Parameters.AddWithValue("@content", IP_str + "服务器连接失败！");
 
-                mysqlcmd_json_content.Connection.Open();
-                mysqlcmd_json_content.ExecuteNonQuery();
-                mc_json_content.Close();
+                sms_command.Connection.Open();
+                sms_command.ExecuteNonQuery();
+                sms_connection.Close();
                 is_send_mobile = "警告短信已经发送给：" + mobile_str.Remove(mobile_str.Length - 1, 1);
             }
             catch
