@@ -81,7 +81,6 @@ namespace ALNOVIK
         private static void ini_sys()
         {
             string filepath = "config.ini";
-            ArrayList listip = new ArrayList();
             string allconfig = System.IO.File.ReadAllText(filepath, Encoding.GetEncoding("GB2312"));
             // Splitting on '\n' leaves '\r' from Windows line endings, which every use below trims
             // off.
@@ -168,7 +167,6 @@ namespace ALNOVIK
             INIClass fileIni = new INIClass();
 
             //检测IP地址的状态
-            Ip_Times iiti = new Ip_Times();
             string ip_address = "";
             for (int i = 0; i < time_out_log.Count; i++)
             {
@@ -182,8 +180,8 @@ namespace ALNOVIK
                 sbhtmltext.Append("<td style=\"height:3px;width:90px\"></td><td style=\"width:110px\"></td><td style=\"width:80px\"></td><td></td>")
                     .Append("</tr>");
                 //结果返回值
-                Strip_status.Append(Convert.ToString(CmdPing(ip_address.Trim())[0]));
-                Strip_status_error.Append(Convert.ToString(CmdPing(ip_address.Trim())[1]));
+                Strip_status.Append(CmdPing(ip_address.Trim())[0]);
+                Strip_status_error.Append(CmdPing(ip_address.Trim())[1]);
                 if (ip_address.Trim() != "")
                 {
                     if (fileIni.IsCorrectIP(ip_address.Trim()) == true)
@@ -200,7 +198,7 @@ namespace ALNOVIK
                                 ii++;
                                 System.Console.WriteLine(ip_address + Strip_status.ToString());
                                 Strip_status = new StringBuilder();
-                                Strip_status.Append(Convert.ToString(CmdPing(ip_address.Trim())[0]));
+                                Strip_status.Append(CmdPing(ip_address.Trim())[0]);
                             }
 
                             // Only a failure that survives every retry counts. A retry that
@@ -209,7 +207,7 @@ namespace ALNOVIK
                             {
                                 for (int i2 = 0; i2 < time_out_log.Count; i2++)
                                 {
-                                    if (Convert.ToString(((Ip_Times)time_out_log[i2]).IP).Trim() == ip_address.Trim())
+                                    if (((Ip_Times)time_out_log[i2]).IP.Trim() == ip_address.Trim())
                                     {
                                         // Alerts on the first failure and again once the count
                                         // reaches amount_times. With 50, alerts go out on failures
@@ -269,7 +267,7 @@ namespace ALNOVIK
                             for (int i2 = 0; i2 < time_out_log.Count; i2++)
                             {
                                 // A success resets the count, so the next failure alerts at once.
-                                if (Convert.ToString(((Ip_Times)time_out_log[i2]).IP).Trim() == ip_address.Trim())
+                                if (((Ip_Times)time_out_log[i2]).IP.Trim() == ip_address.Trim())
                                 {
                                     ((Ip_Times)time_out_log[i2]).ip_times = 0;
                                     System.Console.WriteLine(ip_address.Trim() + "--OK" );
